@@ -233,16 +233,16 @@ namespace StationItemReturn
     }
 
     internal static CookingStation ResolveCookingItemSwitch(Switch switchRef) =>
-      ResolveStationSwitch(switchRef, station => station.m_addFoodSwitch);
+      ResolveStationSwitch<CookingStation>(switchRef, station => station.m_addFoodSwitch);
 
     internal static CookingStation ResolveCookingFuelSwitch(Switch switchRef) =>
-      ResolveStationSwitch(switchRef, station => station.m_addFuelSwitch);
+      ResolveStationSwitch<CookingStation>(switchRef, station => station.m_addFuelSwitch);
 
     internal static Smelter ResolveSmelterInputSwitch(Switch switchRef) =>
-      ResolveStationSwitch(switchRef, station => station.m_addOreSwitch);
+      ResolveStationSwitch<Smelter>(switchRef, station => station.m_addOreSwitch);
 
     internal static Smelter ResolveSmelterFuelSwitch(Switch switchRef) =>
-      ResolveStationSwitch(switchRef, station => station.m_addWoodSwitch);
+      ResolveStationSwitch<Smelter>(switchRef, station => station.m_addWoodSwitch);
 
     private static bool TryGetCookingItem(CookingStation station, out int slot, out GameObject prefab, out string sharedName, out bool cheated, out long author, out bool skillCredited)
     {
