@@ -14,7 +14,7 @@ namespace Example
         private readonly List<GameObject> roots = new List<GameObject>();
         public readonly Plugin Plugin;
         public readonly Player Player;
-        public readonly GameObject RawMeat, CookedMeat, Wood, CopperOre, Copper, MeadBase, Mead, Bolt, IronBolt;
+        public readonly GameObject RawMeat, CookedMeat, Wood, CopperOre, MeadBase, Bolt, IronBolt;
 
         /// <summary>
         /// The plugin loads before the world, as BepInEx loads it before the game starts a session.
@@ -46,9 +46,7 @@ namespace Example
             CookedMeat = Item("CookedMeat", "$item_meat_cooked");
             Wood = Item("Wood", "$item_wood");
             CopperOre = Item("CopperOre", "$item_copperore");
-            Copper = Item("Copper", "$item_copper");
             MeadBase = Item("MeadBaseTasty", "$item_meadbase");
-            Mead = Item("MeadTasty", "$item_mead");
             Bolt = Item("BoltBone", "$item_bolt");
             IronBolt = Item("BoltIron", "$item_ironbolt");
 
@@ -75,7 +73,7 @@ namespace Example
         {
             station.m_name = switches ? "$piece_oven" : "$piece_cookingstation";
             station.m_slots = Enumerable.Range(0, slots).Select(slot => Child(station, "slot" + slot, new Vector3(0.5f * slot, 1f, 2f)).transform).ToArray();
-            station.m_conversion.Add(new CookingStation.ItemConversion { m_from = RawMeat.GetComponent<ItemDrop>(), m_to = CookedMeat.GetComponent<ItemDrop>(), m_cookTime = 20f });
+            station.m_conversion.Add(new CookingStation.ItemConversion { m_from = RawMeat.GetComponent<ItemDrop>(), m_cookTime = 20f });
             station.m_fuelItem = Wood.GetComponent<ItemDrop>();
             station.m_requireFire = !switches;
             station.m_useFuel = switches;
@@ -100,7 +98,7 @@ namespace Example
         {
             smelter.m_name = "$piece_smelter";
             smelter.m_fuelItem = Wood.GetComponent<ItemDrop>();
-            smelter.m_conversion.Add(new Smelter.ItemConversion { m_from = CopperOre.GetComponent<ItemDrop>(), m_to = Copper.GetComponent<ItemDrop>() });
+            smelter.m_conversion.Add(new Smelter.ItemConversion { m_from = CopperOre.GetComponent<ItemDrop>() });
             smelter.m_addOreSwitch = Child(smelter, "ore switch", new Vector3(0f, 1f, 2f)).AddComponent<Switch>();
             smelter.m_addWoodSwitch = Child(smelter, "wood switch", new Vector3(1f, 0.5f, 2f)).AddComponent<Switch>();
             smelter.m_addWoodSwitch.m_name = smelter.m_name;
@@ -110,7 +108,7 @@ namespace Example
         public Fermenter Fermenter() => Place<Fermenter>("fermenter", fermenter =>
         {
             fermenter.m_name = "$piece_fermenter";
-            fermenter.m_conversion.Add(new Fermenter.ItemConversion { m_from = MeadBase.GetComponent<ItemDrop>(), m_to = Mead.GetComponent<ItemDrop>() });
+            fermenter.m_conversion.Add(new Fermenter.ItemConversion { m_from = MeadBase.GetComponent<ItemDrop>() });
             fermenter.m_fermentingObject = Child(fermenter, "fermenting", new Vector3(0f, 1f, 2f));
         });
 

@@ -332,7 +332,6 @@ public class Skills
     public enum SkillType
     {
         None,
-        Swords,
         Cooking
     }
 }

@@ -52,7 +52,6 @@ public class CookingStation : MonoBehaviour
     public class ItemConversion
     {
         public ItemDrop m_from;
-        public ItemDrop m_to;
         public float m_cookTime = 10f;
     }
 
@@ -247,7 +246,6 @@ public class Smelter : MonoBehaviour
     public class ItemConversion
     {
         public ItemDrop m_from;
-        public ItemDrop m_to;
     }
 
     public ZNetView m_nview;
@@ -315,7 +313,6 @@ public class Fermenter : MonoBehaviour
     public class ItemConversion
     {
         public ItemDrop m_from;
-        public ItemDrop m_to;
     }
 
     public ZNetView m_nview;
