@@ -29,9 +29,7 @@ namespace Example
             station.Interact(world.Player, false, false);
             float skillFilled = CookingSkill(world);
             Console.WriteLine($"Put in 2 raw meat: slots {Slots(station)}; cooking skill {skillBefore:0.0} -> {skillFilled:0.0}");
-            Hover(station.GetHoverText());
-            station.Interact(world.Player, false, true);
-            Returned(world);
+            TakeBack(world, station.GetHoverText, station.Interact);
             Console.WriteLine($"Slots left: {Slots(station)}; cooking skill {skillFilled:0.0} -> {CookingSkill(world):0.0}");
 
             Console.WriteLine("\n== Oven with food and fuel switches ==");
@@ -42,13 +40,9 @@ namespace Example
             oven.m_addFuelSwitch.Interact(world.Player, false, false);
             oven.m_addFuelSwitch.Interact(world.Player, false, false);
             Console.WriteLine($"Put in 1 raw meat and 2 wood: slots {Slots(oven)}, fuel {oven.GetFuel()}");
-            Hover(oven.m_addFoodSwitch.GetHoverText());
-            oven.m_addFoodSwitch.Interact(world.Player, false, true);
-            Returned(world);
+            TakeBack(world, oven.m_addFoodSwitch.GetHoverText, oven.m_addFoodSwitch.Interact);
             world.Set("Cooking stations", "Return fuel", true);
-            Hover(oven.m_addFuelSwitch.GetHoverText());
-            oven.m_addFuelSwitch.Interact(world.Player, false, true);
-            Returned(world);
+            TakeBack(world, oven.m_addFuelSwitch.GetHoverText, oven.m_addFuelSwitch.Interact);
             Console.WriteLine($"Slots left: {Slots(oven)}; fuel left: {oven.GetFuel()}");
 
             Console.WriteLine("\n== Campfire ==");
@@ -57,9 +51,7 @@ namespace Example
             world.Give(world.Wood, 2);
             fire.Interact(world.Player, false, false);
             fire.Interact(world.Player, false, false);
-            Hover(fire.GetHoverText());
-            fire.Interact(world.Player, false, true);
-            Returned(world);
+            TakeBack(world, fire.GetHoverText, fire.Interact);
             Console.WriteLine($"Fuel left: {fire.m_nview.GetZDO().GetFloat(ZDOVars.s_fuel)}");
 
             Console.WriteLine("\n== Smelter ==");
@@ -69,21 +61,15 @@ namespace Example
             smelter.m_addOreSwitch.Interact(world.Player, false, false);
             smelter.m_addOreSwitch.Interact(world.Player, false, false);
             smelter.m_addWoodSwitch.Interact(world.Player, false, false);
-            Hover(smelter.m_addOreSwitch.GetHoverText());
-            smelter.m_addOreSwitch.Interact(world.Player, false, true);
-            Returned(world);
-            Hover(smelter.m_addWoodSwitch.GetHoverText());
-            smelter.m_addWoodSwitch.Interact(world.Player, false, true);
-            Returned(world);
+            TakeBack(world, smelter.m_addOreSwitch.GetHoverText, smelter.m_addOreSwitch.Interact);
+            TakeBack(world, smelter.m_addWoodSwitch.GetHoverText, smelter.m_addWoodSwitch.Interact);
             Console.WriteLine($"Ore queued: {smelter.GetQueueSize()}; fuel left: {smelter.GetFuel()}");
 
             Console.WriteLine("\n== Fermenter ==");
             Fermenter fermenter = world.Fermenter();
             world.Give(world.MeadBase, 1);
             fermenter.Interact(world.Player, false, false);
-            Hover(fermenter.GetHoverText());
-            fermenter.Interact(world.Player, false, true);
-            Returned(world);
+            TakeBack(world, fermenter.GetHoverText, fermenter.Interact);
             Console.WriteLine($"Fermenter now: {fermenter.GetStatus()}");
 
             Console.WriteLine("\n== Ballista ==");
@@ -92,9 +78,7 @@ namespace Example
             world.Give(world.Bolt, 2);
             turret.Interact(world.Player, false, false);
             turret.Interact(world.Player, false, false);
-            Hover(turret.GetHoverText());
-            turret.Interact(world.Player, false, true);
-            Returned(world);
+            TakeBack(world, turret.GetHoverText, turret.Interact);
             Console.WriteLine($"Ammo left: {turret.GetAmmo()} {turret.GetAmmoType()}");
         }
 
@@ -106,13 +90,14 @@ namespace Example
             return itemName == "" ? "empty" : itemName;
         }));
 
-        private static void Hover(string text) => Console.WriteLine("Hover:\n    " + text.Replace("\n", "\n    "));
-
         /// <summary>
-        /// Picks the returned items up again, so each scene shows only its own.
+        /// Shows the hover text, presses alt-use and picks the returned items up again, so each
+        /// scene shows only its own.
         /// </summary>
-        private static void Returned(World world)
+        private static void TakeBack(World world, Func<string> hoverText, Func<Humanoid, bool, bool, bool> interact)
         {
+            Console.WriteLine("Hover:\n    " + hoverText().Replace("\n", "\n    "));
+            interact(world.Player, false, true);
             foreach (ItemDrop drop in world.Dropped())
             {
                 Console.WriteLine($"Alt-use returned {Localization.instance.Localize(drop.m_itemData.m_shared.m_name)} at {drop.transform.position}, thrown at {drop.GetComponent<Rigidbody>().linearVelocity}");
