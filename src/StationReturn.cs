@@ -1,8 +1,4 @@
 using System;
-using System.Reflection;
-using BepInEx;
-using BepInEx.Configuration;
-using ConditionalConfigSync;
 using HarmonyLib;
 using UnityEngine;
 
