@@ -382,11 +382,11 @@ namespace StationItemReturn
       // When no conversion matches the stored content, the prefab is looked up by its hash in
       // ZNetScene.
       GameObject itemPrefab = conversion != null && conversion.m_from ? conversion.m_from.gameObject : ZNetScene.instance ? ZNetScene.instance.GetPrefab(content) : null;
-      string sharedName2 = GetSharedName(itemPrefab);
-      if (!itemPrefab || string.IsNullOrEmpty(sharedName2))
+      string itemSharedName = GetSharedName(itemPrefab);
+      if (!itemPrefab || string.IsNullOrEmpty(itemSharedName))
         return false;
       prefab = itemPrefab;
-      sharedName = sharedName2;
+      sharedName = itemSharedName;
       cheated = station.m_nview.GetZDO().GetBool(ZDOVars.s_cheatedQueued) && !PlayerProfile.s_bypassCheatChecks;
       return true;
     }
