@@ -25,7 +25,7 @@ namespace StationItemReturn
         private static string InsertAfterFirstUseLine(string text, string hint, bool appendWhenUseIsMissing)
         {
             // Blank text or an empty hint leaves the text as it was.
-            if (string.IsNullOrWhiteSpace(text) || String.IsNullOrEmpty(hint))
+            if (string.IsNullOrWhiteSpace(text) || string.IsNullOrEmpty(hint))
                 return text;
 
             int useIndex = text.IndexOf(UseKey, StringComparison.Ordinal);
