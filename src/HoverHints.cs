@@ -17,10 +17,10 @@ namespace StationItemReturn
         private static readonly MethodInfo LocalizeWithReturnHintMethod = AccessTools.Method(typeof(HoverHints), nameof(LocalizeWithReturnHint), new[] { typeof(Localization), typeof(string), typeof(object) });
 
         /// <summary>
-        /// The key combination here must stay identical to ReturnKeyCombination, because both
-        /// duplicate checks search for that text.
+        /// The key combination is ReturnKeyCombination, because both duplicate checks search for
+        /// that text.
         /// </summary>
-        private static string BuildReturnHint(string sharedName) => "[<color=yellow><b>$KEY_AltPlace + $KEY_Use</b></color>] $hud_remove (<color=#add8e6ff>" + sharedName + "</color>)";
+        private static string BuildReturnHint(string sharedName) => "[<color=yellow><b>" + ReturnKeyCombination + "</b></color>] $hud_remove (<color=#add8e6ff>" + sharedName + "</color>)";
 
         private static string InsertAfterFirstUseLine(string text, string hint, bool appendWhenUseIsMissing)
         {
